@@ -58,7 +58,9 @@ namespace NFC_test
             using (var csv = new CsvHelper.CsvWriter(writer))
             {
                 csv.WriteRecord(new Company<int, string>(1, "b1"));
+                csv.NextRecord();
                 csv.WriteRecord(new Company<int, string>(2, "b2"));
+                csv.NextRecord();
             }
         }
 
