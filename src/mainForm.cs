@@ -174,7 +174,8 @@ namespace NFC_test
             }
             catch (Exception)
             {
-
+                // A card that was not recorded leaves id empty, so the next tick tries it again.
+                lbl_msg.Text = "受け付けられませんでした";
             }
         }
 

@@ -177,6 +177,20 @@ namespace NFC_test.Tests
         }
 
         [Fact]
+        public void RegisteredCard_WhileTheMonthlyFileIsLockedShowsTheFailureAndIsRecordedOnceFree()
+        {
+            Start();
+            File.WriteAllText(cardFile, Card);
+            using (new FileStream("tc" + DateTime.Now.ToString("yyyyMM") + ".csv", FileMode.Create, FileAccess.Write, FileShare.None))
+            {
+                Tick();
+                Assert.Equal("受け付けられませんでした", Message());
+            }
+            Tick();
+            Assert.EndsWith(",山田,出勤," + Card, Rows().Single());
+        }
+
+        [Fact]
         public void UnregisteredCard_ShowsTheErrorOnceAndRecordsNothing()
         {
             Start();
