@@ -70,10 +70,14 @@ namespace NFC_test.Tests
             return Get<Label>(form, "lbl_msg").Text;
         }
 
+        static string MonthlyFile()
+        {
+            return "tc" + DateTime.Now.ToString("yyyyMM") + ".csv";
+        }
+
         static string[] Rows()
         {
-            var file = "tc" + DateTime.Now.ToString("yyyyMM") + ".csv";
-            return File.Exists(file) ? File.ReadAllLines(file, Encoding.GetEncoding("SHIFT_JIS")) : new string[0];
+            return File.Exists(MonthlyFile()) ? File.ReadAllLines(MonthlyFile(), Encoding.GetEncoding("SHIFT_JIS")) : new string[0];
         }
 
         /// <summary>Runs act; each modal window it opens is handed to onModal, then closed. Returns their titles.</summary>
@@ -181,7 +185,7 @@ namespace NFC_test.Tests
         {
             Start();
             File.WriteAllText(cardFile, Card);
-            using (new FileStream("tc" + DateTime.Now.ToString("yyyyMM") + ".csv", FileMode.Create, FileAccess.Write, FileShare.None))
+            using (new FileStream(MonthlyFile(), FileMode.Create, FileAccess.Write, FileShare.None))
             {
                 Tick();
                 Assert.Equal("受け付けられませんでした", Message());
