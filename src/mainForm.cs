@@ -562,10 +562,10 @@ namespace NFC_test
         public PersonMapper()
         {
             // Index fixes the column order: date, name, type, ID.
-            Map(x => x.pDateTime, true).Index(0, -1).Name("日付");
-            Map(x => x.pName, true).Index(1, -1).Name("名前");
-            Map(x => x.pType, true).Index(2, -1).Name("種別");
-            Map(x => x.pID, true).Index(3, -1).Name("ID");
+            Map(x => x.pDateTime).Index(0).Name("日付");
+            Map(x => x.pName).Index(1).Name("名前");
+            Map(x => x.pType).Index(2).Name("種別");
+            Map(x => x.pID).Index(3).Name("ID");
         }
     }
     #endregion
