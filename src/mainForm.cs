@@ -5,8 +5,6 @@ using nfcApi;
 using System.Collections.Generic;
 using System.Threading;
 using NFC_test.Properties;
-using System.CodeDom;
-using System.Media;
 using CsvHelper.Configuration;
 using CsvHelper;
 using System.Linq;
