@@ -194,7 +194,7 @@ namespace NFC_test
             this.context = nfcObj.establishContext(ref errmsg);
             // A zero handle means the context could not be set up; returning here leaves timer2
             // off, so the tick never sees a null reader state array.
-            if (this.context.ToString() == "0")
+            if (this.context == IntPtr.Zero)
             {
                 lbl_msg.ForeColor = Color.Red;
                 this.lbl_msg.Text = errmsg;
