@@ -139,7 +139,7 @@ namespace NFC_test
                             {
                                 writeCsvFile(ret.cardId, name);
 
-                                lbl_msg.Text = getIdToName(ret.cardId) + "さん　受け付けました";
+                                lbl_msg.Text = name + "さん　受け付けました";
                                 sndOk();
                                 // This blocks the UI thread, so the confirmation stays on screen
                                 // for a second before polling resumes.
