@@ -70,7 +70,7 @@ namespace NFC_test
         /// <returns></returns>
         public string Get_ID()
         {
-            string comand = "";
+            string command = "";
 
             // 装置が取り外されたか、追加されたかを１秒待って調べる
             nfcObj.waitReaderStatusChange(this.context, this.readerStateArray, 1000);
@@ -79,7 +79,7 @@ namespace NFC_test
             if ((this.readerStateArray[0].dwEventState & (uint)SCARD_STATE.SCARD_STATE_PRESENT) == (uint)SCARD_STATE.SCARD_STATE_PRESENT)
             {
                 //カード抜き差し時 カードを扱える状態ならカードIDを読み取り表示
-                ReadResult ret = nfcObj.readCard(this.context, this.readerStateArray[0].szReader, ref comand);
+                ReadResult ret = nfcObj.readCard(this.context, this.readerStateArray[0].szReader, ref command);
                 return (ret.cardId);
             }
             return ("");
