@@ -437,8 +437,7 @@ namespace NFC_test
             this.lbl_time.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left)
             | System.Windows.Forms.AnchorStyles.Right)));
             this.lbl_time.AutoSize = true;
-            this.lbl_time.Font = new System.Drawing.Font("メイリオ", 21.75F, ((System.Drawing.FontStyle)(((System.Drawing.FontStyle.Bold | System.Drawing.FontStyle.Underline)
-            | System.Drawing.FontStyle.Regular))), System.Drawing.GraphicsUnit.Point, ((byte)(128)));
+            this.lbl_time.Font = new System.Drawing.Font("メイリオ", 21.75F, ((System.Drawing.FontStyle)((System.Drawing.FontStyle.Bold | System.Drawing.FontStyle.Underline))), System.Drawing.GraphicsUnit.Point, ((byte)(128)));
             this.lbl_time.Location = new System.Drawing.Point(10, 9);
             this.lbl_time.Name = "lbl_time";
             this.lbl_time.Size = new System.Drawing.Size(137, 44);
